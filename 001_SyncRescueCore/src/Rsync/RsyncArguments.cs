@@ -19,7 +19,6 @@ public static class RsyncArguments
             "--outbuf=L",
             "--stats",
             "--info=progress2",
-            "--human-readable",
         };
 
         if (request.Mode == SyncMode.Mirror)
