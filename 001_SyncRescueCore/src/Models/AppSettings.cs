@@ -36,4 +36,21 @@ public sealed class AppSettings
     public string Theme { get; set; } = "System";
 
     public string LicenceKey { get; set; } = string.Empty;
+
+    /// <summary>The licence server; empty until the maker's address is set.</summary>
+    public string LicenceServerUrl { get; set; } = string.Empty;
+
+    /// <summary>The OAuth client of an installed app; empty until the maker's client is set.</summary>
+    public string GoogleClientId { get; set; } = string.Empty;
+
+    public string GoogleClientSecret { get; set; } = string.Empty;
+
+    public string GoogleAuthUrl { get; set; } = "https://accounts.google.com/o/oauth2/v2/auth";
+
+    public string GoogleTokenUrl { get; set; } = "https://oauth2.googleapis.com/token";
+
+    public string GoogleRevokeUrl { get; set; } = "https://oauth2.googleapis.com/revoke";
+
+    /// <summary>The base address of the Drive API.</summary>
+    public string GoogleApiUrl { get; set; } = "https://www.googleapis.com/";
 }

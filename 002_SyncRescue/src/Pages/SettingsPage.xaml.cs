@@ -97,8 +97,8 @@ public sealed partial class SettingsPage : Page, IRefreshable
     /// </summary>
     private static (string Pill, string Background, string Foreground) Tone(LicenceState licence) => licence.Kind switch
     {
-        LicenceStateKind.Valid => ("Activated", "SystemFillColorSuccessBackgroundBrush", "SystemFillColorSuccessBrush"),
-        LicenceStateKind.Grace => ("Grace period", "SystemFillColorCautionBackgroundBrush", "SystemFillColorCautionBrush"),
+        LicenceStateKind.Active => ("Activated", "SystemFillColorSuccessBackgroundBrush", "SystemFillColorSuccessBrush"),
+        LicenceStateKind.GracePeriod => ("Grace period", "SystemFillColorCautionBackgroundBrush", "SystemFillColorCautionBrush"),
         LicenceStateKind.Expired => ("Expired", "SystemFillColorCriticalBackgroundBrush", "SystemFillColorCriticalBrush"),
         LicenceStateKind.Revoked => ("Revoked", "SystemFillColorCriticalBackgroundBrush", "SystemFillColorCriticalBrush"),
         LicenceStateKind.Invalid => ("Invalid key", "SystemFillColorCriticalBackgroundBrush", "SystemFillColorCriticalBrush"),
