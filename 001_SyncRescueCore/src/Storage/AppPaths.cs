@@ -7,7 +7,8 @@ public sealed class AppPaths
     public AppPaths(string? root = null)
     {
         Root = root ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyncRescue");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "SyncRescue");
     }
 
     public string Root { get; }

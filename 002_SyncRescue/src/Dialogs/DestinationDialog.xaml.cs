@@ -24,7 +24,7 @@ public sealed partial class DestinationDialog : ContentDialog
         KindBox.SelectedIndex = destination.Kind switch
         {
             DestinationKind.Ssh => 1,
-            DestinationKind.Google => 2,
+            DestinationKind.GoogleDrive => 2,
             _ => 0,
         };
         PathBox.Text = destination.Path;
@@ -37,7 +37,7 @@ public sealed partial class DestinationDialog : ContentDialog
         // opens empty.
         GoogleFolderBox.Text = string.IsNullOrWhiteSpace(destination.GoogleFolder) ? "SyncRescue" : destination.GoogleFolder;
         // Index 0 stands for no override, which saves as null so the job's mode applies.
-        ModeBox.SelectedIndex = destination.ModeOverride switch { SyncMode.Mirror => 1, SyncMode.SyncRescue => 2, _ => 0 };
+        ModeBox.SelectedIndex = destination.ModeOverride switch { SyncMode.Mirror => 1, SyncMode.Versioned => 2, _ => 0 };
         RetryBox.Text = destination.RetryCount.ToString();
         RetryDelayBox.Text = destination.RetryDelaySeconds.ToString();
         EnabledCheck.IsChecked = destination.Enabled;
@@ -169,7 +169,7 @@ public sealed partial class DestinationDialog : ContentDialog
         }
 
         _destination.Name = NameBox.Text.Trim();
-        _destination.Kind = ssh ? DestinationKind.Ssh : google ? DestinationKind.Google : DestinationKind.Local;
+        _destination.Kind = ssh ? DestinationKind.Ssh : google ? DestinationKind.GoogleDrive : DestinationKind.Local;
         // Fields of every kind are written, not just the selected one, so switching the type keeps
         // the other kinds' values on the destination.
         _destination.Path = PathBox.Text.Trim();
@@ -181,7 +181,7 @@ public sealed partial class DestinationDialog : ContentDialog
         _destination.SshKeyPath = KeyBox.Text.Trim();
         _destination.SshRemotePath = RemoteBox.Text.Trim();
         _destination.GoogleFolder = string.IsNullOrWhiteSpace(GoogleFolderBox.Text) ? "SyncRescue" : GoogleFolderBox.Text.Trim();
-        _destination.ModeOverride = ModeBox.SelectedIndex switch { 1 => SyncMode.Mirror, 2 => SyncMode.SyncRescue, _ => null };
+        _destination.ModeOverride = ModeBox.SelectedIndex switch { 1 => SyncMode.Mirror, 2 => SyncMode.Versioned, _ => null };
         // Unparsable retries fall back to 2, and negative counts clamp to 0; "-3" saves 0.
         _destination.RetryCount = int.TryParse(RetryBox.Text.Trim(), out var retries) ? Math.Max(0, retries) : 2;
         // The delay is at least one second; "0" saves 1, and blank or unparsable text saves 60.

@@ -45,7 +45,7 @@ public sealed partial class JobEditorWindow : Window
         SourceBox.Text = _job.SourcePath;
         // Combo indices follow the item order in the XAML; this switch, the one in Save_Click and
         // the XAML must change together.
-        ModeBox.SelectedIndex = _job.Mode switch { SyncMode.MoveNewFiles => 1, SyncRescue.Core.Models.SyncMode.MirrorSync => 2, _ => 0 };
+        ModeBox.SelectedIndex = _job.Mode switch { SyncMode.Versioned => 1, SyncRescue.Core.Models.SyncMode.Mirror => 2, _ => 0 };
         ScheduleBox.SelectedIndex = _job.Schedule.Kind switch
         {
             ScheduleKind.Interval => 1,
@@ -106,7 +106,7 @@ public sealed partial class JobEditorWindow : Window
 
     private async void AddDestination_Click(object sender, RoutedEventArgs e)
     {
-        var destination = new DestinationSettings { Name = "New destination" };
+        var destination = new DestinationSettings { Name = "New destination", RetryCount = AppServices.Current.Settings.DefaultRetries };
         var dialog = new DestinationDialog(destination) { XamlRoot = RootGrid.XamlRoot };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         // The job's list is changed right away, so added, edited or removed destinations stay on
@@ -166,7 +166,7 @@ public sealed partial class JobEditorWindow : Window
         }
         _job.Name = NameBox.Text.Trim();
         _job.SourcePath = SourceBox.Text.Trim();
-        _job.Mode = ModeBox.SelectedIndex switch { 1 => SyncMode.MoveNewFiles, 2 => SyncRescue.Core.Models.SyncMode.MirrorSync, _ => SyncMode.CopyOnly };
+        _job.Mode = ModeBox.SelectedIndex switch { 1 => SyncMode.Versioned, 2 => SyncRescue.Core.Models.SyncMode.Mirror, _ => SyncMode.Sync };
         _job.Schedule.Kind = ScheduleBox.SelectedIndex switch { 1 => ScheduleKind.Interval, 2 => ScheduleKind.DailyAt, 3 => ScheduleKind.Weekly, 4 => ScheduleKind.AfterStartup, _ => ScheduleKind.Manual };
         // An empty NumberBox gives NaN, so a cleared box can still reach these casts.
         _job.Schedule.IntervalMinutes = (int)Math.Max(1, IntervalBox.Value);

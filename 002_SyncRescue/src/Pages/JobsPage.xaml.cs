@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using SyncRescue.Core.Models;
-using SyncRescue.Core.Services;
 using SyncRescue.Core.Storage;
 using SyncRescue.Dialogs;
 using SyncRescue.Services;

@@ -424,14 +424,14 @@ public sealed partial class OverviewPage : Page, IRefreshable
 	/// async void is required for the event handler signature. An exception from RunAllAsync is not
 	/// caught here.
 	/// </summary>
-	private async void RunAll_Click(object sender, RoutedEventArgs e) => await Shell.RunAllAsync();
+	private async void RunAll_Click(object sender, RoutedEventArgs e) => await Shell.RunAllAsync(false);
 
 	private async void RunJob_Click(object sender, RoutedEventArgs e)
 	{
 		// Ignores the click unless the sender is a Button whose Tag holds a BackupJob.
 		if (sender is Button { Tag: BackupJob job })
 		{
-			await Shell.RunJobCoreAsync(job, RunTrigger.Manual);
+			await Shell.RunJobCoreAsync(job, RunTrigger.Manual, false);
 		}
 	}
 
