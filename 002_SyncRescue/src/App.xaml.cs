@@ -184,7 +184,9 @@ public partial class App : Application
 
         AutostartService.Apply(AppServices.Current.Settings.StartWithWindows);
 
-        if (args.Arguments.Contains("--tray", StringComparison.OrdinalIgnoreCase))
+        // LaunchActivatedEventArgs.Arguments is always empty in a desktop app; the process's own
+        // command line carries the --tray that the autostart entry passes.
+        if (Environment.GetCommandLineArgs().Contains("--tray", StringComparer.OrdinalIgnoreCase))
         {
             _window.AppWindow.Hide();
         }
