@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using SyncRescue.Core.Google;
 using SyncRescue.Core.Jobs;
 using SyncRescue.Core.Models;
@@ -24,9 +25,20 @@ public sealed class GoogleDriveTests : IDisposable
 
         Assert.True(account.IsSignedIn);
         Assert.Equal("backup.tester@example.com", account.Email);
+        // After a restart with the access token run out, a fresh one is fetched and accepted.
+        var file = Path.Combine(_paths.Root, "google.json");
+        var stored = JsonNode.Parse(File.ReadAllText(file))!;
+        var spent = stored["access_token"]!.GetValue<string>();
+        stored["ExpiresAt"] = DateTimeOffset.UtcNow.AddHours(-1);
+        File.WriteAllText(file, stored.ToJsonString());
         var afterRestart = new GoogleAccount(_paths, _settings);
         Assert.True(afterRestart.IsSignedIn);
-        Assert.NotEmpty(await afterRestart.GetAccessTokenAsync(default));
+        var fresh = await afterRestart.GetAccessTokenAsync(default);
+        Assert.NotEqual(spent, fresh);
+        using var http = new HttpClient();
+        using var about = new HttpRequestMessage(HttpMethod.Get, StandIn.Url + "drive/v3/about");
+        about.Headers.Authorization = new("Bearer", fresh);
+        Assert.True((await http.SendAsync(about)).IsSuccessStatusCode);
 
         await account.SignOutAsync();
         Assert.False(account.IsSignedIn);
