@@ -100,7 +100,14 @@ public sealed class RsyncRunner
             }
 
             log?.Invoke("Cancelled.");
-            return new RsyncRunResult(-1, true, RsyncOutput.ParseStats(lines), "The backup was cancelled.", lines);
+            // The readers may still be adding lines, so the result takes a copy.
+            List<string> seen;
+            lock (lines)
+            {
+                seen = lines.ToList();
+            }
+
+            return new RsyncRunResult(-1, true, RsyncOutput.ParseStats(seen), "The backup was cancelled.", seen);
         }
 
         var code = process.ExitCode;
