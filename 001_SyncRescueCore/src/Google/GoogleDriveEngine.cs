@@ -75,7 +75,7 @@ public sealed class GoogleDriveEngine
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     using var request = await RequestAsync(HttpMethod.Delete, "drive/v3/files/" + file.Id, cancellationToken);
-                    await SendAsync(request, cancellationToken);
+                    using var _ = await SendAsync(request, cancellationToken);
                     deleted++;
                     log?.Invoke("Deleted " + relative);
                 }
