@@ -154,10 +154,13 @@ public partial class App : Application
                 await main.RunAllFromTrayAsync();
             }
         });
-        _tray.ExitRequested += RequestExit;
+        _tray.ExitRequested += () => Root?.DispatcherQueue.TryEnqueue(RequestExit);
 
         _window = new MainWindow();
         MainWindow = _window;
+        // Closed is raised only when the close goes ahead; the tray's thread would keep the
+        // process alive.
+        _window.Closed += (_, _) => _tray?.Dispose();
         Root = _window.Content as FrameworkElement;
         Log("window constructed");
 

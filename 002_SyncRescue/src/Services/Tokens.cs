@@ -10,19 +10,23 @@ public static class Tokens
     public static Brush Label => Resolve("LabelBrush");
 
     /// <summary>
-    /// The app's own theme dictionary first, then the merged ones (the system's brushes), then
-    /// the plain lookup; a key that none holds gives a transparent brush.
+    /// The app's own theme dictionary first, then the merged ones (the system's brushes, whose
+    /// dark dictionary is keyed "Default"), then the plain lookup; a key that none holds gives a
+    /// transparent brush.
     /// </summary>
     public static Brush Resolve(string key)
     {
-        var theme = ThemeService.IsDark ? "Dark" : "Light";
+        var themes = ThemeService.IsDark ? new[] { "Dark", "Default" } : new[] { "Light" };
         var resources = Application.Current.Resources;
         foreach (var dictionary in resources.MergedDictionaries.Prepend(resources))
         {
-            if (dictionary.ThemeDictionaries.TryGetValue(theme, out var themed)
-                && themed is ResourceDictionary values && values.TryGetValue(key, out var value) && value is Brush brush)
+            foreach (var theme in themes)
             {
-                return brush;
+                if (dictionary.ThemeDictionaries.TryGetValue(theme, out var themed)
+                    && themed is ResourceDictionary values && values.TryGetValue(key, out var value) && value is Brush brush)
+                {
+                    return brush;
+                }
             }
         }
 
