@@ -24,6 +24,9 @@ var refreshTokens = new ConcurrentDictionary<string, bool>();
 string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
 string IdOf(string relative) => relative.Length == 0 ? "root" : Convert.ToHexString(Encoding.UTF8.GetBytes(relative));
 string PathOf(string id) => Path.Combine(data, id == "root" ? string.Empty : Encoding.UTF8.GetString(Convert.FromHexString(id)));
+// Where a new file or folder goes: its metadata names it and its parent.
+string NewPath(JsonElement metadata) =>
+    Path.Combine(PathOf(metadata.GetProperty("parents")[0].GetString()!), metadata.GetProperty("name").GetString()!);
 string Relative(string path) => Path.GetRelativePath(data, path).Replace('\\', '/');
 
 object Describe(string path) => Directory.Exists(path)
@@ -111,7 +114,7 @@ drive.MapGet("/drive/v3/files", (string q) =>
 drive.MapPost("/drive/v3/files", async (HttpRequest request) =>
 {
     var metadata = await JsonDocument.ParseAsync(request.Body);
-    var path = Path.Combine(PathOf(metadata.RootElement.GetProperty("parents")[0].GetString()!), metadata.RootElement.GetProperty("name").GetString()!);
+    var path = NewPath(metadata.RootElement);
     if (metadata.RootElement.TryGetProperty("mimeType", out var type) && type.GetString() == FolderType)
     {
         Directory.CreateDirectory(path);
@@ -141,7 +144,7 @@ async Task<IResult> Upload(HttpRequest request, string? id)
     var metadata = await JsonDocument.ParseAsync((await reader.ReadNextSectionAsync())!.Body);
     var content = (await reader.ReadNextSectionAsync())!.Body;
     var path = id is null
-        ? Path.Combine(PathOf(metadata.RootElement.GetProperty("parents")[0].GetString()!), metadata.RootElement.GetProperty("name").GetString()!)
+        ? NewPath(metadata.RootElement)
         : PathOf(id);
     if (id is not null && !File.Exists(path))
     {
