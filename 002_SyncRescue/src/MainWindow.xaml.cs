@@ -74,8 +74,14 @@ public sealed partial class MainWindow : Window
         };
     }
 
-    /// <summary>The display's DPI scale (AppWindow sizes are physical pixels).</summary>
-    private double Scale => RootGrid.XamlRoot?.RasterizationScale ?? 1.0;
+    /// <summary>
+    /// The display's DPI scale (AppWindow sizes are physical pixels), read from the window itself,
+    /// since the XamlRoot is still null while the constructor runs.
+    /// </summary>
+    private double Scale => GetDpiForWindow(WinRT.Interop.WindowNative.GetWindowHandle(this)) / 96.0;
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern uint GetDpiForWindow(nint window);
 
     private void FitToWorkArea()
     {
@@ -510,10 +516,12 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            // RefreshAll runs after busy is cleared, so the final status is recomputed and
-            // overwrites the summary text set above.
+            // RefreshAll runs after busy is cleared and recomputes the status, so the summary text
+            // set above is put back after it.
             SetBusy(false);
+            string outcome = StatusText.Text;
             RefreshAll();
+            SetStatus(outcome);
         }
     }
 

@@ -23,9 +23,10 @@ public sealed partial class JobEditorWindow : Window
         Title = isNew ? "Add backup job" : "Edit backup job";
         TitleText.Text = Title;
         AppWindow.Resize(new Windows.Graphics.SizeInt32(840, 800));
-        // Closing the window without saving completes the task with false; TrySetResult keeps this
-        // from clashing with the true that Save_Click sets before it calls Close.
-        AppWindow.Closing += (_, _) => { if (!_saved) _result.TrySetResult(false); };
+        // Closing the window without saving, by its close button or by Cancel, completes the task
+        // with false; Closed follows Close() too, where AppWindow.Closing does not. TrySetResult
+        // keeps this from clashing with the true that Save_Click sets before it calls Close.
+        Closed += (_, _) => { if (!_saved) _result.TrySetResult(false); };
         Populate();
     }
 
@@ -168,10 +169,10 @@ public sealed partial class JobEditorWindow : Window
         _job.SourcePath = SourceBox.Text.Trim();
         _job.Mode = ModeBox.SelectedIndex switch { 1 => SyncMode.Versioned, 2 => SyncRescue.Core.Models.SyncMode.Mirror, _ => SyncMode.Sync };
         _job.Schedule.Kind = ScheduleBox.SelectedIndex switch { 1 => ScheduleKind.Interval, 2 => ScheduleKind.DailyAt, 3 => ScheduleKind.Weekly, 4 => ScheduleKind.AfterStartup, _ => ScheduleKind.Manual };
-        // An empty NumberBox gives NaN, so a cleared box can still reach these casts.
-        _job.Schedule.IntervalMinutes = (int)Math.Max(1, IntervalBox.Value);
-        _job.Schedule.Hour = (int)HourBox.Value;
-        _job.Schedule.Minute = (int)MinuteBox.Value;
+        // An empty NumberBox gives NaN, so a cleared box keeps the value the job already had.
+        _job.Schedule.IntervalMinutes = (int)Math.Max(1, double.IsNaN(IntervalBox.Value) ? _job.Schedule.IntervalMinutes : IntervalBox.Value);
+        _job.Schedule.Hour = double.IsNaN(HourBox.Value) ? _job.Schedule.Hour : (int)HourBox.Value;
+        _job.Schedule.Minute = double.IsNaN(MinuteBox.Value) ? _job.Schedule.Minute : (int)MinuteBox.Value;
         _job.Schedule.DayOfWeek = DayBox.SelectedIndex switch { 1 => DayOfWeek.Tuesday, 2 => DayOfWeek.Wednesday, 3 => DayOfWeek.Thursday, 4 => DayOfWeek.Friday, 5 => DayOfWeek.Saturday, 6 => DayOfWeek.Sunday, _ => DayOfWeek.Monday };
         // Clearing NextRunAt lets the next run time be worked out again from the edited schedule.
         _job.Schedule.NextRunAt = null;
