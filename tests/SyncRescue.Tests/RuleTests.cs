@@ -82,6 +82,13 @@ public sealed class RuleTests : IDisposable
     }
 
     [Fact]
+    public void DriveLetterPathsTakeTheFlavoursForm()
+    {
+        Assert.Equal("/c/data/docs", RsyncPath.ToRsyncPath(@"C:\data\docs", RsyncFlavour.Msys2));
+        Assert.Equal("/cygdrive/c/data/docs", RsyncPath.ToRsyncPath(@"C:\data\docs", RsyncFlavour.Cygwin));
+    }
+
+    [Fact]
     public async Task ARunnerFailureSaysWhatHappenedInPlainEnglish()
     {
         var request = new RsyncRequest { SourcePath = _temp.Combine("gone"), DestinationPath = _temp.Combine("target") };

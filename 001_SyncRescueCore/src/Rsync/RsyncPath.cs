@@ -59,13 +59,13 @@ public static class RsyncPath
         {
             var drive = char.ToLowerInvariant(path[0]);
             // Leading slashes are dropped so "C:\data" and "C:data" both become
-            // "/cygdrive/c/data".
+            // "/cygdrive/c/data" for Cygwin.
             var rest = path[2..].Replace('\\', '/').TrimStart('/');
-            // Msys2 and Cygwin share the "/cygdrive/c/..." form; only Native keeps a drive letter,
-            // upper-cased, as "C:/...".
+            // Msys2 mounts drives at the root, as "/c/..."; Cygwin uses "/cygdrive/c/..."; only
+            // Native keeps a drive letter, upper-cased, as "C:/...".
             path = flavour switch
             {
-                RsyncFlavour.Msys2 => $"/cygdrive/{drive}/{rest}",
+                RsyncFlavour.Msys2 => $"/{drive}/{rest}",
                 RsyncFlavour.Native => $"{char.ToUpperInvariant(path[0])}:/{rest}",
                 _ => $"/cygdrive/{drive}/{rest}",
             };
