@@ -6,7 +6,7 @@ using SyncRescue.Core.Storage;
 namespace SyncRescue.Core.Jobs;
 
 /// <summary>
-/// The verb. Sequences every enabled destination of a job through the rsync runner or Google Drive.
+/// Sequences every enabled destination of a job through the rsync runner or Google Drive.
 /// </summary>
 public sealed class BackupService
 {
@@ -118,14 +118,14 @@ public sealed class BackupService
             {
                 if (_drive is null)
                 {
-                    if (RecordFailure(RunResult.Failed, 0, 0,
+                    if (RecordOutcome(RunResult.Failed, 0, 0,
                         "Google Drive is not available in this build.")) break;
                     continue;
                 }
 
                 // Sync the source folder into the Drive destination folder, retrying on failure.
                 var driveAttempts = Math.Max(0, destination.RetryCount) + 1;
-                var drive = (DriveSyncResult?)null;
+                DriveSyncResult? drive = null;
                 for (var attempt = 1; attempt <= driveAttempts; attempt++)
                 {
                     progress?.Report(new JobProgress("running", job.Name, destination.Name,
@@ -171,7 +171,7 @@ public sealed class BackupService
                 drive ??= new DriveSyncResult(0, 0, 0, 0, false, "Not started.");
                 log.WriteLine($"Uploaded {drive.FilesUploaded}, skipped {drive.FilesSkipped}, " +
                     $"deleted {drive.FilesDeleted}.");
-                if (RecordFailure(
+                if (RecordOutcome(
                     drive.Cancelled ? RunResult.Cancelled
                         : drive.Error is null ? RunResult.Success : RunResult.Failed,
                     drive.BytesUploaded, drive.FilesUploaded, drive.Error)) break;
@@ -183,7 +183,7 @@ public sealed class BackupService
             if (mode == SyncMode.Versioned && destination.Kind != DestinationKind.Local)
             {
                 log.WriteLine("Versioned mode needs a local or network folder destination.");
-                if (RecordFailure(RunResult.Failed, 0, 0,
+                if (RecordOutcome(RunResult.Failed, 0, 0,
                     "Versioned mode needs a local or network folder destination.")) break;
                 continue;
             }
@@ -285,11 +285,12 @@ public sealed class BackupService
                 }
             }
 
-            if (RecordFailure(result, runResult.Stats.BytesTransferred,
+            if (RecordOutcome(result, runResult.Stats.BytesTransferred,
                 runResult.Stats.FilesTransferred, runResult.Error)) break;
 
-            // Writes a run record for one destination and reports it finished.
-            bool RecordFailure(RunResult outcome, long bytes, int files, string? error)
+            // Writes a run record for one destination and reports it finished; true when it was
+            // cancelled, which ends the job.
+            bool RecordOutcome(RunResult outcome, long bytes, int files, string? error)
             {
                 var record = BuildRecord(job, destination, mode, trigger, started, DateTimeOffset.Now,
                     outcome, bytes, files, error, logPath);

@@ -34,10 +34,8 @@ public static class RsyncPath
             return RsyncFlavour.Msys2;
         }
 
-        // Both branches yield Cygwin, so any path not matched above ends up as Cygwin.
-        return normalised.Contains("cygwin") || normalised.Contains("cwrsync")
-            ? RsyncFlavour.Cygwin
-            : RsyncFlavour.Cygwin;
+        // Any path not matched above, cwRsync's included, is taken for Cygwin.
+        return RsyncFlavour.Cygwin;
     }
 
     public static string ToRsyncPath(string windowsPath, RsyncFlavour flavour)

@@ -4,7 +4,7 @@ namespace SyncRescue.Core.Rsync;
 public sealed record RsyncRunResult(
     int ExitCode,
     bool Cancelled,
-    RsyncStats? Stats,
+    RsyncStats Stats,
     string? Error,
     IReadOnlyList<string> OutputLines)
 {
