@@ -57,7 +57,7 @@ public partial class App : Application
         }
         catch (Exception)
         {
-            // Logging darf nicht selbst Ursache eines Absturzes sein.
+            // Logging must never itself be the cause of a crash.
         }
     }
 
@@ -92,7 +92,7 @@ public partial class App : Application
         Log($"mutex created={createdNew}");
         if (!createdNew)
         {
-            // Bereits gestartet: das laufende Fenster per Signal öffnen.
+            // Already running: signal the running instance to open its window.
             try
             {
                 // Wakes the watcher loop in the first instance. If that instance has not yet
@@ -164,7 +164,7 @@ public partial class App : Application
         Root = _window.Content as FrameworkElement;
         Log("window constructed");
 
-        // Applied again once the window exists, presumably so its content picks up the theme; the
+        // Applied again once the window exists, so its content and title bar pick up the theme; the
         // first call ran before any window was built.
         ThemeService.Apply(AppServices.Current.Settings.Theme);
 
@@ -210,7 +210,7 @@ public partial class App : Application
         }
         catch (Exception)
         {
-            // Lizenz-Check ist nie kritisch – der Start darf nicht daran scheitern.
+            // The licence refresh is never critical: the start must not fail on it.
         }
     }
 

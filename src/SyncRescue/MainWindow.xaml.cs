@@ -243,7 +243,7 @@ public sealed partial class MainWindow : Window
     public void RefreshAll()
     {
         Core.Licensing.LicenceState licence = Services.LicenceState;
-        (string stateLabel, string stateSoft, string statePill, string stateStroke) = LicenceTone(licence);
+        (_, _, _, string stateStroke) = LicenceTone(licence);
 
         // Busy wins over licence state so a running backup always reads "Working…".
         StatusText.Text = _busy ? "Working…" : licence.PermitsWork ? "Ready" : "Licence required";

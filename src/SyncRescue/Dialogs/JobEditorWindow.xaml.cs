@@ -46,7 +46,7 @@ public sealed partial class JobEditorWindow : Window
         SourceBox.Text = _job.SourcePath;
         // Combo indices follow the item order in the XAML; this switch, the one in Save_Click and
         // the XAML must change together.
-        ModeBox.SelectedIndex = _job.Mode switch { SyncMode.Versioned => 1, SyncRescue.Core.Models.SyncMode.Mirror => 2, _ => 0 };
+        ModeBox.SelectedIndex = _job.Mode switch { SyncMode.Versioned => 1, SyncMode.Mirror => 2, _ => 0 };
         ScheduleBox.SelectedIndex = _job.Schedule.Kind switch
         {
             ScheduleKind.Interval => 1,
@@ -167,7 +167,7 @@ public sealed partial class JobEditorWindow : Window
         }
         _job.Name = NameBox.Text.Trim();
         _job.SourcePath = SourceBox.Text.Trim();
-        _job.Mode = ModeBox.SelectedIndex switch { 1 => SyncMode.Versioned, 2 => SyncRescue.Core.Models.SyncMode.Mirror, _ => SyncMode.Sync };
+        _job.Mode = ModeBox.SelectedIndex switch { 1 => SyncMode.Versioned, 2 => SyncMode.Mirror, _ => SyncMode.Sync };
         _job.Schedule.Kind = ScheduleBox.SelectedIndex switch { 1 => ScheduleKind.Interval, 2 => ScheduleKind.DailyAt, 3 => ScheduleKind.Weekly, 4 => ScheduleKind.AfterStartup, _ => ScheduleKind.Manual };
         // An empty NumberBox gives NaN, so a cleared box keeps the value the job already had.
         _job.Schedule.IntervalMinutes = (int)Math.Max(1, double.IsNaN(IntervalBox.Value) ? _job.Schedule.IntervalMinutes : IntervalBox.Value);

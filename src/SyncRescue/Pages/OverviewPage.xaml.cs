@@ -30,7 +30,7 @@ public sealed partial class OverviewPage : Page, IRefreshable
 
 		// Newest "success" time across all destinations. DefaultIfEmpty keeps Max from throwing on
 		// an empty list, and it yields default(DateTimeOffset). So "no successful destination" and
-		// "default" are the same value, and line 219 shows "Never" for it.
+		// "default" are the same value, and the last backup text below shows "Never" for it.
 		var lastSuccess = destinations
 			.Where(destination => destination.LastRunAt != null && destination.LastStatus == "success")
 			.Select(destination => destination.LastRunAt!.Value)
@@ -171,8 +171,8 @@ public sealed partial class OverviewPage : Page, IRefreshable
 			return;
 		}
 
-		// Shows at most 4 jobs. The same bound is repeated at line 417 to decide the dividers, so
-		// change both together.
+		// Shows at most 4 jobs. The same bound is repeated below to decide the dividers, so change
+		// both together.
 		for (var index = 0; index < Math.Min(jobs.Count, 4); index++)
 		{
 			var job = jobs[index];

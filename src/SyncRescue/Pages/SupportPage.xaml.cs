@@ -77,7 +77,7 @@ public sealed partial class SupportPage : Page, IRefreshable
 
         var destinations = state.Jobs.SelectMany(job => job.Destinations).ToList();
         // LastRunAt is nullable, so unset runs are dropped first; DefaultIfEmpty makes Max return
-        // default(DateTime or DateTimeOffset) instead of throwing when no destination has ever
+        // default(DateTimeOffset) instead of throwing when no destination has ever
         // run, and that default is the "Never" marker checked below.
         var lastSuccess = destinations.Where(destination => destination.LastRunAt is not null)
             .Select(destination => destination.LastRunAt!.Value).DefaultIfEmpty().Max();
